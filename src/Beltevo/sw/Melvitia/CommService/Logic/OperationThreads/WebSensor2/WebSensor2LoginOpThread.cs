@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Net.NetworkInformation;
+using Melvitia.CommunicationLibrary.PhysicalLayer.SystemWrappers;
+using Melvitia.CommunicationLibraryCommon.PhysicalLayer;
+using Melvitia.CommService.Common;
+using Melvitia.CommService.Logic.OperationThreads.Common;
+using Melvitia.CommService.Logic.OperationThreads.BeltevoProtocolDevicesCommon;
+using Melvitia.CommunicationLibrary.DeviceIdentification;
+using Melvitia.CommunicationLibrary.PhysicalLayer;
+using Melvitia.CommunicationLibrary.PhysicalLayer.OpenedComm;
+using Melvitia.CommunicationLibraryCommon.Protocols.BeltevoProtocols;
+using Melvitia.CommunicationLibraryCommon.Protocols.BeltevoProtocols.WebSensor2Protocol;
+using Melvitia.DevARefactorInterfaces.Commands;
+using Melvitia.Exceptions.DevComm;
+using Melvitia.Utils;
+using Melvitia.Utils.ConvertUtils;
+using Melvitia.CommService.Common.OperationThreads.WebSensor2;
+using System.Security.Cryptography;
+using Melvitia.SWCommService.Common.OperationThreads;
+
+namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
+{
+    public class WebSensor2LoginOpThread : WebSensor2OpThread
+    {
+        public WebSensor2LoginOpThread(
+            uint operationId,
+            CmdsTable cmdsTable,
+            DeviceIdent device)
+            : base(operationId, cmdsTable, device)
+        { }
+
+        private WebSensor2LoginRequestData RequestData => (WebSensor2LoginRequestData) requestData;
+
+        protected override Type GetOpRequestDataType()
+        {
+            return typeof(WebSensor2LoginRequestData);
+        }
+
+        protected override string GetThreadName()
+        {
+            return nameof(WebSensor2LoginOpThread);
+        }
+
+        protected override bool IsAutoStartCommNeeded()
+        {
+            return false;
+        }
+
+        protected override void Body()
+        {
+            WebSensor2LoginRequestData reqDt = RequestData;
+            
+            CreateStartCommCmdDelegate createStartCommCmd = CreateStartCommCmd;
+            CreateTightlyCoupledHandlerOnlyCmdDelegate createTightlyCoupledHandlerOnlyCmd =
+                CreateTightlyCoupledHandlerOnlyCmd;
+            CreCmdDelegate creCmd = CreCmd;
+            WaitUntilCmdDoneWithSetErrorToOperationDelegate waitUntilCmdDone = WaitUntilCmdDoneWithSetErrorToOperation;
+            bool setOpToDone = true; 
+
+            bool serialNumberEqualityCheckRequested = requestData?.StartCommSNCheckSkipRequested != true;
+            int? serialNumberForEqualityCheck = DeviceIdent.SerialNumber;
+            if (WebSensor2PingOpThread.PingWithLogin(reqDt, 
+                createStartCommCmd, createTightlyCoupledHandlerOnlyCmd, creCmd, waitUntilCmdDone, setOpToDone, 
+                out var pingData, out var loginResult, 
+                serialNumberEqualityCheckRequested, serialNumberForEqualityCheck.GetValueOrDefault(-1))) 
+                return;
+            
+            if (!pingData.SecureCommRequested) 
+                throw DevCommException.Create(DevCommErrorEnum.AlreadyLoggedIn);
+            
+            var responseData = new WebSensor2LoginResponseData()
+            {
+                LogUser = loginResult.Value.LogUser,
+                UserR = loginResult.Value.UserR,
+            };
+            SetOpSuccDone(responseData);
+        }
+    }
+}

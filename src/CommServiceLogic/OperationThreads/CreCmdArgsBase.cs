@@ -1,0 +1,48 @@
+namespace Melvitia.CommService.Logic.OperationThreads;
+
+public class CreCmdArgsBase<TDefs> where TDefs : CreCmdArgsBase<TDefs>.IDefs, new()
+{
+    public static readonly TDefs Defs = new();
+
+    public interface IDefs
+    {
+        byte[] DefAddress { get; }
+        byte[] DefData { get; }
+    }
+
+    public byte CommandCode { get; }
+    public byte[] Address { get; }
+    public byte[] Data { get; }
+
+    public record ExpectedResponseArgs
+    {
+        public byte CommandCode { get; init; }
+        public byte[] Address { get; init; }
+        public int DataLength { get; init; }
+        public ExpectedResponseArgs(byte CommandCode, byte[] Address, int DataLength)
+        {
+            this.CommandCode = CommandCode;
+            this.Address = Address;
+            this.DataLength = DataLength;
+        }
+        public void Deconstruct(out byte CommandCode, out byte[] Address, out int DataLength)
+        {
+            CommandCode = this.CommandCode;
+            Address = this.Address;
+            DataLength = this.DataLength;
+        }
+    }
+    public ExpectedResponseArgs? ExpectedResponse { get; }
+
+    public CreCmdArgsBase(byte commandCode, byte[] address, byte[] data)
+    {
+        CommandCode = commandCode;
+        Address = (byte[])address.Clone();
+        Data = (byte[])data.Clone();
+    }
+    public CreCmdArgsBase(byte commandCode, byte[] address, byte[] data, byte[] expRespAddress, int expRespDataLen)
+        : this(commandCode, address, data)
+    {
+        ExpectedResponse = new ExpectedResponseArgs(commandCode, expRespAddress, expRespDataLen);
+    }
+}
