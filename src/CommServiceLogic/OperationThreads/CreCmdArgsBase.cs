@@ -34,6 +34,12 @@ public class CreCmdArgsBase<TDefs> where TDefs : CreCmdArgsBase<TDefs>.IDefs, ne
     }
     public ExpectedResponseArgs? ExpectedResponse { get; }
 
+    public CreCmdArgsBase(byte commandCode)
+        : this(commandCode, Defs.DefAddress)
+    { }
+    public CreCmdArgsBase(byte commandCode, byte[] address)
+        : this(commandCode, address, Defs.DefData)
+    { }
     public CreCmdArgsBase(byte commandCode, byte[] address, byte[] data)
     {
         CommandCode = commandCode;

@@ -1,11 +1,8 @@
 using Melvitia.CommunicationLibraryCommon.PhysicalLayer;
 using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols;
-using Melvitia.CommunicationLibraryCommon.Protocols.Ping;
 using Melvitia.CommunicationLibrary.DeviceIdentification;
-using Melvitia.CommunicationLibrary.Protocols.OndraProtocols.WebSensor2Protocol;
-using Melvitia.CommunicationLibrary.Protocols.Ping;
+using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols.WebSensor2Protocol;
 using Melvitia.CommService.Common;
-using Melvitia.CommService.Common.OperationThreads.Ping;
 using Melvitia.CommService.Common.OperationThreads.WebSensor2;
 using Melvitia.Exceptions.DevComm;
 using System;
@@ -36,7 +33,7 @@ public abstract class WebSensor2OpThread : OpThreadBase
     }
 
     protected Command CreateStartCommCmd()
-        => CreCmd(new(CommandCode: (byte)WSensorCommandEnum.StartComm, Address: OndraProtoConsts.ADDRESS_ZERO, Data: CreCmdArgsBase<CreCmdArgs.DefsType>.Defs.DefData, OndraProtoConsts.ADDRESS_ZERO, 87));
+        => CreCmd(new(commandCode: (byte)WSensorCommandEnum.StartComm, address: OndraProtoConsts.ADDRESS_ZERO, data: CreCmdArgsBase<CreCmdArgs.DefsType>.Defs.DefData, OndraProtoConsts.ADDRESS_ZERO, 87));
     protected Command CreateTightlyCoupledHandlerOnlyCmd()
         => new(OperationId, DeviceIdent, null, null, true);
     protected override Type GetOpRequestDataType()

@@ -6,7 +6,6 @@ using Melvitia.CommService.Logic.OperationThreads.Common;
 using Melvitia.CommService.Logic.OperationThreads.OndraProtocolDevicesCommon;
 using Melvitia.CommunicationLibrary.DeviceIdentification;
 using Melvitia.CommunicationLibraryCommon.PhysicalLayer;
-using Melvitia.CommunicationLibraryCommon.Common;
 using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols;
 using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols.WebSensor2Protocol;
 using Melvitia.Exceptions.DevComm;

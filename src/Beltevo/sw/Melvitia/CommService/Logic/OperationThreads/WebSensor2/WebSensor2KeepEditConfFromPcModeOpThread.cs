@@ -1,21 +1,17 @@
 using System;
 using System.Threading;
-using Melvitia.CommunicationLibrary.PhysicalLayer.SystemWrappers;
 using Melvitia.CommunicationLibraryCommon.PhysicalLayer;
 using Melvitia.CommService.Common;
 using Melvitia.CommService.Logic.OperationThreads.Common;
-using Melvitia.CommService.Logic.OperationThreads.BeltevoProtocolDevicesCommon;
+using Melvitia.CommService.Logic.OperationThreads.OndraProtocolDevicesCommon;
 using Melvitia.CommunicationLibrary.DeviceIdentification;
 using Melvitia.CommunicationLibrary.PhysicalLayer;
-using Melvitia.CommunicationLibrary.PhysicalLayer.OpenedComm;
-using Melvitia.CommunicationLibraryCommon.Protocols.BeltevoProtocols;
-using Melvitia.CommunicationLibraryCommon.Protocols.BeltevoProtocols.WebSensor2Protocol;
-using Melvitia.DevARefactorInterfaces.Commands;
+using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols;
+using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols.WebSensor2Protocol;
 using Melvitia.Exceptions.DevComm;
 using Melvitia.Utils;
 using Melvitia.Utils.ConvertUtils;
 using Melvitia.CommService.Common.OperationThreads.WebSensor2;
-using Melvitia.SWCommService.Common.OperationThreads;
 
 namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
 {

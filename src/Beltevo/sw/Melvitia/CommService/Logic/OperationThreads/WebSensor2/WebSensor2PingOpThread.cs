@@ -2,23 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using System.Text;
-using Melvitia.CommunicationLibrary.PhysicalLayer.SystemWrappers;
 using Melvitia.CommunicationLibraryCommon.PhysicalLayer;
 using Melvitia.CommService.Common;
 using Melvitia.CommService.Logic.OperationThreads.Common;
-using Melvitia.CommService.Logic.OperationThreads.BeltevoProtocolDevicesCommon;
+using Melvitia.CommService.Logic.OperationThreads.OndraProtocolDevicesCommon;
 using Melvitia.CommunicationLibrary.DeviceIdentification;
 using Melvitia.CommunicationLibrary.PhysicalLayer;
-using Melvitia.CommunicationLibrary.PhysicalLayer.OpenedComm;
-using Melvitia.CommunicationLibraryCommon.Protocols.BeltevoProtocols;
-using Melvitia.CommunicationLibraryCommon.Protocols.BeltevoProtocols.WebSensor2Protocol;
-using Melvitia.DevARefactorInterfaces.Commands;
+using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols;
+using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols.WebSensor2Protocol;
 using Melvitia.Exceptions.DevComm;
 using Melvitia.Utils;
 using Melvitia.Utils.ConvertUtils;
 using Melvitia.CommService.Common.OperationThreads.WebSensor2;
 using System.Security.Cryptography;
-using Melvitia.SWCommService.Common.OperationThreads;
 
 namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
 {
@@ -133,6 +129,9 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
 
                 respDt = tmpPingResponseData;
                 loginResult = loginResultTmp;
+                if (serialNumberEqualityCheckRequested && respDt.SerialNumber != serialNumberForEqualityCheck)
+                    throw DevCommException.Create($"Expected device SN: {serialNumberForEqualityCheck}, " +
+                        $"detected device SN: {respDt.SerialNumber}", DevCommErrorEnum.WebSensor2WrongSerialNumber);
                 
                 return false;
             }
@@ -257,7 +256,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
             if (!pingCmd.SuccDone)
             {
                 var response =
-                    (BeltevoProtocolWithPNResponse)pingCmd.Response;
+                    (OndraProtocolWithPNResponse)pingCmd.Response;
                 if (response.IsError && response.Error == 188)
                 {
                      commException = DevCommException.Create(DevCommErrorEnum.WebSensor2WrongLoginCredentials);

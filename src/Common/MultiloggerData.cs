@@ -1,0 +1,9 @@
+using System;
+using System.Buffers.Binary;
+
+namespace Melvitia.CommService.Common.OperationThreads.Multilogger;
+
+public class MultiloggerPingResponseData(byte[] data) : OpResponseData
+{
+    public int SerialNumber => BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(0, 4));
+}
