@@ -1,0 +1,114 @@
+using System.Net;
+using System.Net.Sockets;
+using Melvitia.CommService.Common;
+using Melvitia.CommService.Common.OperationThreads.WebSensor2;
+using Melvitia.CommService.Logic;
+using Melvitia.CommService.Logic.Engines;
+using Melvitia.CommService.Logic.OperationThreads.WebSensor2;
+using Melvitia.CommunicationLibrary.DeviceIdentification;
+using Melvitia.CommunicationLibrary.Protocols;
+using Melvitia.CommunicationLibraryCommon.DeviceIdentification;
+using Melvitia.DeviceStandIn;
+using Melvitia.Exceptions.DevComm;
+using Xunit;
+using static Melvitia.CommService.Tests.Service;
+using Frame = Melvitia.CommunicationLibrary.Protocols.Frame;
+using Program = Melvitia.CommService.Logic.Program;
+
+namespace Melvitia.CommService.Tests;
+
+public class CoreRulesTests
+{
+    [Fact]
+    public void Frame_ChecksumGuardsThePayload()
+    {
+        byte[] frame = Frame.Wrap([1, 2, 3]);
+        Assert.Equal(new byte[] { 1, 2, 3 }, Frame.Read(new MemoryStream(frame)));
+        frame[4]++;
+        var ex = Assert.Throws<DevCommException>(() => Frame.Read(new MemoryStream(frame)));
+        Assert.Equal(DevCommErrorEnum.InvalidCrc, ex.Error);
+    }
+
+    [Fact]
+    public void DeviceErrorAnswer_FailsTheOperationWithTheDevicesCode()
+    {
+        using var service = new Service(new WebSensor2Device(12345678, "admin", "secret"));
+        Assert.StartsWith("DeviceError: Device error answer 0xb1",
+            service.Failed($"WebSensor2ReadChannelInfo {{\"ChannelIdx\":9,{CREDENTIALS}}}"));
+    }
+
+    [Fact]
+    public void StartComm_RefusesADeviceWithAnotherSerialNumber()
+    {
+        using var service = new Service(new WebSensor2Device(12345678, "admin", ""), serialNumber: 1);
+        Assert.StartsWith("WebSensor2WrongSerialNumber", service.Failed("WebSensor2ReadFromRtc {}"));
+    }
+
+    [Fact]
+    public void WriteConfiguration_RefusesADeviceNotInPcMode()
+    {
+        using var service = new Service(new WebSensor2Device(12345678, "admin", ""));
+        Assert.StartsWith("DeviceNotInPCSetupMode", service.Failed("WebSensor2WriteConfiguration {\"SectionsMask\":\"General\"}"));
+    }
+
+    [Fact]
+    public void UnknownOperationAndBadJson_PrintOneLineAndTheServiceReadsOn()
+    {
+        using var service = new Service(new WebSensor2Device(12345678, "admin", ""));
+        Assert.StartsWith("Unknown operation", service.Do("WebSensor2Fly"));
+        Assert.StartsWith("Bad request data", service.Do("WebSensor2ReadChannelInfo {\"ChannelIdx\":"));
+        service.Ok("WebSensor2Ping");
+    }
+
+    [Fact]
+    public void NoDeviceListening_AutodetectPingFails()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var output = new StringWriter();
+        Program.Run(new StringReader("AutodetectPing"), output, $"127.0.0.1:{port}", null);
+        Assert.Contains("FAILED ERR_UNABLE_TO_DETECT_CONNECTED_DEVICE", output.ToString());
+    }
+
+    private class ReadChannelInfoWithoutStartComm(uint operationId, CmdsTable cmdsTable, DeviceIdent device)
+        : WebSensor2ReadChannelInfoOpThread(operationId, cmdsTable, device)
+    {
+        protected override bool IsAutoStartCommNeeded() => false;
+    }
+
+    [Fact]
+    public void LoginRequiredAnswer_LogsInAndRepeatsTheCommand()
+    {
+        var device = new WebSensor2Device(12345678, "admin", "secret");
+        using var server = new DeviceServer(device);
+        var cmdsTable = new CmdsTable();
+        var engine = new CommEngine(cmdsTable);
+        engine.Start();
+        var deviceIdent = new DeviceIdent { ConnIdent = new ConnectionIdentTcpIp { Host = "127.0.0.1", Port = server.Port } };
+        var requestData = new WebSensor2ReadChannelInfoRequestData
+        {
+            ChannelIdx = 2,
+            SecureCommCredentials = new SecureCommCredentials { Username = "admin", Password = "secret" },
+        };
+        uint operationId = Operations.Instance.Register(deviceIdent, requestData);
+        new ReadChannelInfoWithoutStartComm(operationId, cmdsTable, deviceIdent).Join();
+        engine.Terminate();
+
+        var op = Operations.Instance.Get(operationId);
+        Assert.Null(op.Exception);
+        Assert.Equal(device.ChannelInfo(2), ((WebSensor2ReadChannelInfoResponseData)op.ResponseData).Data);
+    }
+
+    [Fact]
+    public void ConfMemoryMap_EepromReadsCoverTheStoredImageAndWritesGoToVirtualRam()
+    {
+        var reads = WebS2ConfMemHelper.GetListOfReadsFromEeprom(WebS2ConfSection.All);
+        Assert.Equal(6656, reads.Sum(r => r.size));
+        Assert.All(reads, r => Assert.True(r.size <= 256 && r.pages * 64 == r.size && r.EepromAddr == (0x01 << 24 | r.SwAddr)));
+        var writes = WebS2ConfMemHelper.GetListOfWrites(WebS2ConfSection.CC);
+        Assert.Equal(768, writes.Sum(w => w.size));
+        Assert.Equal(0x02 << 24 | 6656, writes[0].VirtRamAddr);
+    }
+}
