@@ -251,7 +251,10 @@ public class ULoggerDevice : OndraDevice
                 for (int g = 0; g < 2; g++)
                     for (int c = 0; c < 4; c++)
                         if ((sub[3] == 0 || sub[3] == g + 1) && (data[0] >> c & 1) != 0)
+                        {
                             Counters[g, c] = Min[g, c] = Max[g, c] = 0;
+                            Console.WriteLine($"ULogger cleared counter and min/max: {(g == 0 ? "user group" : "EP")} channel {c}");
+                        }
                 return null;
             default:
                 throw new Fail(0xB0);

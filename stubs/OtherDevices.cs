@@ -31,13 +31,19 @@ public class XPortDevice : Device
         {
             Array.Clear(areas[area]);
             Array.Copy(p, 5, areas[area], 0, p.Length - 5);
-            if (p[4] != 0) ResetCount++;
+            if (p[4] != 0) Reset("after write");
         }
         else if (job == 2)
-            ResetCount++;
+            Reset($"version {p[3]}");
         else
             status = 1;
         return [Tag, job, status, .. data];
+    }
+
+    void Reset(string why)
+    {
+        ResetCount++;
+        Console.WriteLine($"XPort reset ({why}), resets so far: {ResetCount}");
     }
 }
 

@@ -4,7 +4,9 @@ using Melvitia.CommService.Common;
 using Melvitia.CommService.Common.OperationThreads.WebSensor2;
 using Melvitia.CommService.Logic;
 using Melvitia.CommService.Logic.Engines;
+using Melvitia.CommService.Logic.OperationThreads.Common;
 using Melvitia.CommService.Logic.OperationThreads.WebSensor2;
+using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols.WebSensor2Protocol;
 using Melvitia.CommunicationLibrary.DeviceIdentification;
 using Melvitia.CommunicationLibrary.Protocols;
 using Melvitia.CommunicationLibraryCommon.DeviceIdentification;
@@ -27,6 +29,29 @@ public class CoreRulesTests
         frame[4]++;
         var ex = Assert.Throws<DevCommException>(() => Frame.Read(new MemoryStream(frame)));
         Assert.Equal(DevCommErrorEnum.InvalidCrc, ex.Error);
+    }
+
+    [Theory]
+    [InlineData(new byte[] { 1, 1, 2, 0, 0, 0, 0, 0, 0 })]
+    [InlineData(new byte[] { 1, 1, 1, 0, 0, 0, 1, 0 })]
+    [InlineData(new byte[] { 1, 1, 1, 0, 0, 0, 0, 0, 0, 0 })]
+    [InlineData(new byte[] { 2, 1, 1, 0, 0, 0, 0, 0 })]
+    public void Response_NotMatchingTheRequestIsInvalid(byte[] answer)
+    {
+        var request = new WebSensor2ProtocolRequest(1, 1, [0, 0, 0, 0], []);
+        var response = new WebSensor2ProtocolResponse([0, 0, 0, 0]) { ExpectedDataLength = 1 };
+        var ex = Assert.Throws<DevCommException>(() => response.Decode(request, answer));
+        Assert.Equal(DevCommErrorEnum.InvalidResponse, ex.Error);
+    }
+
+    [Fact]
+    public void RtcAndSerialNumber_AreBcd()
+    {
+        var rtc = new byte[7];
+        WriteRTCHelper.PrepareWriteRtcData(new DateTime(2024, 3, 17, 13, 45, 59), rtc);
+        Assert.Equal(new byte[] { 0x59, 0x45, 0x13, 0x07, 0x17, 0x03, 0x24 }, rtc);
+        Assert.Equal(new DateTime(2024, 3, 17, 13, 45, 59), new WebSensor2ReadFromRtcResponseData([.. rtc, 0, 0]).DtDevice);
+        Assert.Equal(12345678, Melvitia.Utils.ConvertUtils.Numerics.BcdSnToInt([0, 0x12, 0x34, 0x56, 0x78], 1));
     }
 
     [Fact]

@@ -31,6 +31,8 @@ public class ULoggerTests
         Assert.Equal(0, device.Max[0, 2]);
         Assert.Equal(1000, device.Counters[0, 0]);
         Assert.Equal(1101, device.Counters[1, 1]);
+        Assert.StartsWith("InvalidOperationException",
+            service.Failed($"ULoggerClearCounterAndMinMaxValues {{\"Switch\":7,\"ChannelsMask\":\"AQ==\",{CREDENTIALS}}}"));
     }
 }
 
@@ -39,10 +41,11 @@ public class XPortTests
     private readonly XPortDevice device = new();
 
     [Fact]
-    public void ReadConfiguration()
+    public void ReadConfiguration_NeedsRequestData()
     {
         using var service = new Service(device);
         Assert.Equal(device.Area(2), service.Ok("XPortReadConfiguration {\"Area\":\"Channel1\"}").GetProperty("Data").GetBytesFromBase64());
+        Assert.Equal("InvalidCastException: Operation request data must not be null.", service.Failed("XPortReadConfiguration"));
     }
 
     [Fact]
@@ -72,10 +75,21 @@ public class XPortTests
 
 public class AutodetectPingTests
 {
-    [Fact]
-    public void FindsTheConnectedDeviceInTheDefaultOrder()
+    [Theory]
+    [InlineData("rslogger")]
+    [InlineData("sgxsensor")]
+    [InlineData("commeter")]
+    [InlineData("multilogger")]
+    public void FindsTheConnectedDeviceInTheDefaultOrder(string kind)
     {
-        using var service = new Service(new CommeterDevice(87654321));
+        Device device = kind switch
+        {
+            "rslogger" => new RSLoggerDevice(87654321),
+            "sgxsensor" => new SgxSensorDevice(87654321),
+            "commeter" => new CommeterDevice(87654321),
+            _ => new MultiloggerDevice(87654321),
+        };
+        using var service = new Service(device);
         Assert.Equal(87654321, service.Ok("AutodetectPing").GetProperty("DevIdent").GetProperty("SerialNumber").GetInt32());
     }
 

@@ -17,14 +17,19 @@ public class WebSensor2Tests
         Assert.True(ping.GetProperty("SecureCommRequested").GetBoolean());
     }
 
-    [Fact]
-    public void Login_SucceedsWithThePasswordAndNamesWrongCredentials()
+    [Theory]
+    [InlineData("secret", CREDENTIALS, null)]
+    [InlineData("secret", "\"SecureCommCredentials\":{\"Username\":\"admin\",\"Password\":\"guess\"}", "WebSensor2WrongLoginCredentials")]
+    [InlineData("secret", "\"StartCommSNCheckSkipRequested\":false", "WebSensor2SecureCommCredentialsMissing")]
+    [InlineData("", CREDENTIALS, "AlreadyLoggedIn")]
+    public void Login(string devicePassword, string requestData, string error)
     {
+        device.Password = devicePassword;
         using var service = new Service(device);
-        var login = service.Ok($"WebSensor2Login {{{CREDENTIALS}}}");
-        Assert.Equal(1, login.GetProperty("LogUser").GetInt32());
-        Assert.StartsWith("WebSensor2WrongLoginCredentials",
-            service.Failed($"WebSensor2Login {{{CREDENTIALS.Replace("secret", "guess")}}}"));
+        if (error == null)
+            Assert.Equal(3, service.Ok($"WebSensor2Login {{{requestData}}}").GetProperty("UserR").GetInt32());
+        else
+            Assert.StartsWith(error, service.Failed($"WebSensor2Login {{{requestData}}}"));
     }
 
     [Fact]
@@ -107,9 +112,19 @@ public class WebSensor2Tests
         conf[6656] = 0x55;
         service.Ok($"WebSensor2WriteConfiguration {{\"AncestorOperationId\":{keep[0]},\"SectionsMask\":\"General, CC\"," +
             $"\"ConfData\":\"{Convert.ToBase64String(conf)}\",{CREDENTIALS}}}");
-        Assert.Equal(0xAA, device.Eeprom[0]);
         Assert.Equal(0x55, device.Vram[6656]);
-        Assert.Equal(2, device.NConf);
         Assert.Equal(0, device.SetupAct);
+        var read = service.Ok($"WebSensor2ReadConfiguration {{\"SectionsMask\":\"General\",{CREDENTIALS}}}");
+        Assert.Equal(0xAA, read.GetProperty("ConfData").GetBytesFromBase64()[0]);
+        Assert.Equal(2, read.GetProperty("NConf").GetInt32());
+    }
+
+    [Fact]
+    public void KeepEditConfFromPcMode_LeavesPcModeWhenTheOperationEnds()
+    {
+        using (var service = new Service(device))
+            service.Ok($"WebSensor2KeepEditConfFromPcMode {{\"readConfRequestData\":{{\"SectionsMask\":\"General\"}},{CREDENTIALS}}}");
+        Assert.Equal(0, device.SetupAct);
+        Assert.Equal(1, device.NConf);
     }
 }

@@ -131,7 +131,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
             {
                 case SetupActEnum.PCSetupActive:
                     {
-                        if (GetOpConnIdentPhysicalLayer(out connectionPhLayer))
+                        if (!Operations.Instance.GetOpConnIdentPhysicalLayer(OperationId, out connectionPhLayer))
                         {
                             return;
                         }
