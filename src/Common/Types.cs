@@ -1,5 +1,5 @@
 namespace Melvitia.Types;
 
-public enum DevType { RSLogger, MultiLogger, CommeterType, SgxSensorType, B4, WebSensor2, ULogger, XPort }
+public enum DevType { RSLogger, MultiLogger, CommeterType, SgxSensorType, B4 }
 
-public enum ProtocolTypesEnum { WebSensor2, ULogger, XPortFlash, RSLogger, Multilogger, CommeterProtocol, SgxSensor, LoraSensor }
+public enum ProtocolTypesEnum { RSLogger, Multilogger, CommeterProtocol, SgxSensor, LoraSensor }

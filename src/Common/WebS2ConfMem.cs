@@ -20,7 +20,6 @@ public readonly record struct WebS2ConfChunk(int SwAddr, int EepromAddr, int Vir
 
 public static class WebS2ConfMemHelper
 {
-    public const int ConfSize = 7936;
     public const int MaxChunkSize = 256;
     public const int PageSize = 64;
     private const int EepromSource = 0x01 << 24, VirtRamSource = 0x02 << 24;
