@@ -37,11 +37,15 @@ public abstract class OndraDevice : Device
 
     protected static byte Pattern(int i, int salt) => (byte)((uint)(i * 131 + (i >> 6) + salt * 7) % 255 + 1);
 
-    protected static byte[] Fresh16()
+    // A ping that starts a session: logged out, fresh NB; serial number and firmware at 0 and 4.
+    protected byte[] StartSession(Session session, int length, int fw)
     {
-        var nb = new byte[16];
-        RandomNumberGenerator.Fill(nb);
-        return nb;
+        session.LoggedIn = false;
+        session.NB = new byte[16];
+        RandomNumberGenerator.Fill(session.NB);
+        var a = Ping(length, SerialNumber);
+        Be(fw).CopyTo(a, 4);
+        return a;
     }
 
     protected static byte[] Ping(int length, int sn)
@@ -124,10 +128,7 @@ public class WebSensor2Device : OndraDevice
         switch (cmd)
         {
             case 1:
-                s.LoggedIn = false;
-                s.NB = Fresh16();
-                var a = Ping(87, SerialNumber);
-                Be(FW).CopyTo(a, 4);
+                var a = StartSession(s, 87, FW);
                 a[8] = NConf;
                 a[9] = SetupAct;
                 a[10] = (byte)(SecureCommRequested ? 1 : 0);
@@ -234,10 +235,7 @@ public class ULoggerDevice : OndraDevice
         switch (cmd)
         {
             case 1:
-                s.LoggedIn = false;
-                s.NB = Fresh16();
-                var a = Ping(57, SerialNumber);
-                Be(FW).CopyTo(a, 4);
+                var a = StartSession(s, 57, FW);
                 a[8] = (byte)(LoginRequired ? 1 : 0);
                 s.NB.CopyTo(a, 9);
                 return a;

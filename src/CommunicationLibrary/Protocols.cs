@@ -72,7 +72,7 @@ namespace Melvitia.CommunicationLibrary.Protocols
         {
             if (payload.Length < 2 || payload[0] != request.Tag)
                 throw DevCommException.Create("Answer of another protocol.", DevCommErrorEnum.InvalidResponse);
-            DecodeBody(request, payload.AsSpan(1).ToArray());
+            DecodeBody(request, payload[1..]);
         }
 
         protected abstract void DecodeBody(ProtocolRequest request, byte[] body);

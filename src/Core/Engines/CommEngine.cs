@@ -75,11 +75,7 @@ public class CommEngine : ThreadWrapper
             stream.Write(Frame.Wrap(request.ToPayload()));
             response.Decode(request, Frame.Read(stream));
         }
-        catch (DevCommException e) when (e.Error == DevCommErrorEnum.DeviceError)
-        {
-            throw;
-        }
-        catch (Exception e) when (e is IOException or SocketException or DevCommException)
+        catch (Exception e) when (e is IOException or SocketException or DevCommException { Error: not DevCommErrorEnum.DeviceError })
         {
             connections.Remove(key, out var client);
             client?.Dispose();
