@@ -4,6 +4,7 @@ using Melvitia.CommService.Common;
 using Melvitia.CommService.Common.OperationThreads.WebSensor2;
 using Melvitia.CommService.Logic;
 using Melvitia.CommService.Logic.Engines;
+using Melvitia.CommService.Logic.OperationThreads;
 using Melvitia.CommService.Logic.OperationThreads.Common;
 using Melvitia.CommService.Logic.OperationThreads.WebSensor2;
 using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols.WebSensor2Protocol;
@@ -103,27 +104,54 @@ public class CoreRulesTests
         protected override bool IsAutoStartCommNeeded() => false;
     }
 
-    [Fact]
-    public void LoginRequiredAnswer_LogsInAndRepeatsTheCommand()
+    private class DetectProbesWithoutStartComm(uint operationId, CmdsTable cmdsTable, DeviceIdent device)
+        : WebSensor2DetectProbesOpThread(operationId, cmdsTable, device)
     {
-        var device = new WebSensor2Device(12345678, "admin", "secret");
+        protected override bool IsAutoStartCommNeeded() => false;
+    }
+
+    // Runs one op thread that skips StartComm, so its first command meets the device's login-required answer.
+    private static Operations.Operation RunWithoutStartComm(WebSensor2Device device, OpRequestData requestData,
+        Func<uint, CmdsTable, DeviceIdent, OpThreadBase> createOpThread)
+    {
         using var server = new DeviceServer(device);
         var cmdsTable = new CmdsTable();
         var engine = new CommEngine(cmdsTable);
         engine.Start();
         var deviceIdent = new DeviceIdent { ConnIdent = new ConnectionIdentTcpIp { Host = "127.0.0.1", Port = server.Port } };
+        uint operationId = Operations.Instance.Register(deviceIdent, requestData);
+        createOpThread(operationId, cmdsTable, deviceIdent).Join();
+        engine.Terminate();
+        return Operations.Instance.Get(operationId);
+    }
+
+    [Fact]
+    public void LoginRequiredAnswer_LogsInAndRepeatsTheCommand()
+    {
+        var device = new WebSensor2Device(12345678, "admin", "secret");
         var requestData = new WebSensor2ReadChannelInfoRequestData
         {
             ChannelIdx = 2,
             SecureCommCredentials = new SecureCommCredentials { Username = "admin", Password = "secret" },
         };
-        uint operationId = Operations.Instance.Register(deviceIdent, requestData);
-        new ReadChannelInfoWithoutStartComm(operationId, cmdsTable, deviceIdent).Join();
-        engine.Terminate();
+        var op = RunWithoutStartComm(device, requestData, (id, table, ident) => new ReadChannelInfoWithoutStartComm(id, table, ident));
 
-        var op = Operations.Instance.Get(operationId);
         Assert.Null(op.Exception);
         Assert.Equal(device.ChannelInfo(2), ((WebSensor2ReadChannelInfoResponseData)op.ResponseData).Data);
+    }
+
+    [Fact]
+    public void LoginRequiredAnswer_WithWrongCredentials_FailsAndEndsTheOperation()
+    {
+        var requestData = new WebSensor2DetectProbesRequestData
+        {
+            SecureCommCredentials = new SecureCommCredentials { Username = "admin", Password = "guess" },
+        };
+        var op = RunWithoutStartComm(new WebSensor2Device(12345678, "admin", "secret"), requestData,
+            (id, table, ident) => new DetectProbesWithoutStartComm(id, table, ident));
+
+        Assert.Equal((byte)0xBC, ((DevCommException)op.Exception).DeviceErrorResponseCode);
+        Assert.True(op.Done);
     }
 
     [Fact]

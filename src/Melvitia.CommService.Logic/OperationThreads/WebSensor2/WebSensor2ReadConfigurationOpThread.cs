@@ -71,6 +71,8 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
 
                     if (setOpProgressRatio(confDownload.TransformRatioToBounds((nInfo + 1) / (double)eepRDsInfo.Count)))
                         return true;
+                    if (refreshSetupActKeeping != null && refreshSetupActKeeping())
+                        return true;
                     nInfo++;
                 }
 

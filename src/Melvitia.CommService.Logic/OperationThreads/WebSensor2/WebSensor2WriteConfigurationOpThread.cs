@@ -29,7 +29,10 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
                 throw DevCommException.Create(LastStartCommRespData.WhatSetupActSays.SetupActEnumToOperationErrorEnum());
 
             if (RefreshSetupActKeeping())
+            {
+                SetFailedOpToDone();
                 return;
+            }
 
             bool finished = false;
             bool opFailed = false;

@@ -59,7 +59,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
             Command cmd = CreCmd(new CreCmdArgs(22, 
                                                 CreCmdArgs.Defs.DefAddress, 
                                                 addressData));
-            if (WaitUntilCmdDoneWithSetErrorToOperation(cmd, false))
+            if (WaitUntilCmdDoneWithSetErrorToOperation(cmd))
             {
                 return;
             }
