@@ -29,24 +29,23 @@ public abstract class OpThreadBase : ThreadWrapper
 
     private void GetRequestDataFromOp()
     {
-        if (GetOpRequestData(out var opGottenRequsetData))
+        if (GetOpRequestData(out var gottenRequestData))
             return;
 
-        if (opGottenRequsetData == null)
+        if (gottenRequestData == null)
         {
             if (!CanOpRequestDataBeNull())
                 throw new InvalidCastException("Operation request data must not be null.");
         }
         else
         {
-            var opGottenRequsetDataType = opGottenRequsetData.GetType();
-            if (!GetOpRequestDataType().IsAssignableFrom(opGottenRequsetDataType))
+            if (!GetOpRequestDataType().IsAssignableFrom(gottenRequestData.GetType()))
                 throw new InvalidCastException("Invalid type of operation request data.");
 
-            opGottenRequsetData.Verify();
+            gottenRequestData.Verify();
         }
 
-        requestData = opGottenRequsetData;
+        requestData = gottenRequestData;
     }
 
     protected virtual bool CanOpRequestDataBeNull()
@@ -97,20 +96,20 @@ public abstract class OpThreadBase : ThreadWrapper
         if (Terminated)
             return true;
 
-        if (cmd.Request is CommunicationLibrary.Protocols.OndraProtocols.OndraProtocolRequest _ondraProtocolRequestInfo)
+        if (cmd.Request is CommunicationLibrary.Protocols.OndraProtocols.OndraProtocolRequest pushedOndraRequest)
             OperationLog.Append(LogTypeEnum.Debug,
-                $"OpThreadBase.WaitUntilCmdDoneWithSetErrorToOperation: Push command 0x{_ondraProtocolRequestInfo.Packet.CommandCode:x2}");
+                $"OpThreadBase.WaitUntilCmdDoneWithSetErrorToOperation: Push command 0x{pushedOndraRequest.Packet.CommandCode:x2}");
 
-        DoStWithCmdBeforeCmdsTablePush(cmd);
+        PrepareCmdBeforeCmdsTablePush(cmd);
         CmdsTable.Push(cmd);
         while ((!Terminated) && (cmd.State != CmdStateEnum.Done))
         {
             cmd.waitHandle.Wait(10);
         }
 
-        if (cmd.Request is CommunicationLibrary.Protocols.OndraProtocols.OndraProtocolRequest ondraProtocolRequestInfo)
+        if (cmd.Request is CommunicationLibrary.Protocols.OndraProtocols.OndraProtocolRequest doneOndraRequest)
             OperationLog.Append(LogTypeEnum.Debug,
-                $"OpThreadBase.WaitUntilCmdDoneWithSetErrorToOperation: Done command 0x{ondraProtocolRequestInfo.Packet.CommandCode:x2}");
+                $"OpThreadBase.WaitUntilCmdDoneWithSetErrorToOperation: Done command 0x{doneOndraRequest.Packet.CommandCode:x2}");
 
         if (!cmd.SuccDone)
         {
@@ -124,23 +123,23 @@ public abstract class OpThreadBase : ThreadWrapper
     }
     protected void WaitUntilCmdDone(Command cmd)
     {
-        if (cmd.Request is CommunicationLibrary.Protocols.OndraProtocols.OndraProtocolRequest _ondraProtocolRequestInfo)
+        if (cmd.Request is CommunicationLibrary.Protocols.OndraProtocols.OndraProtocolRequest pushedOndraRequest)
             OperationLog.Append(LogTypeEnum.Debug,
-                $"OpThreadBase.WaitUntilCmdDone: Push command 0x{_ondraProtocolRequestInfo.Packet.CommandCode:x2}");
+                $"OpThreadBase.WaitUntilCmdDone: Push command 0x{pushedOndraRequest.Packet.CommandCode:x2}");
 
-        DoStWithCmdBeforeCmdsTablePush(cmd);
+        PrepareCmdBeforeCmdsTablePush(cmd);
         CmdsTable.Push(cmd);
         while (cmd.State != CmdStateEnum.Done)
         {
             cmd.waitHandle.Wait(10);
         }
 
-        if (cmd.Request is CommunicationLibrary.Protocols.OndraProtocols.OndraProtocolRequest _ondraProtocolRequestInfo2)
+        if (cmd.Request is CommunicationLibrary.Protocols.OndraProtocols.OndraProtocolRequest doneOndraRequest)
             OperationLog.Append(LogTypeEnum.Debug,
-                $"OpThreadBase.WaitUntilCmdDone: Done command 0x{_ondraProtocolRequestInfo2.Packet.CommandCode:x2}");
+                $"OpThreadBase.WaitUntilCmdDone: Done command 0x{doneOndraRequest.Packet.CommandCode:x2}");
     }
 
-    protected virtual void DoStWithCmdBeforeCmdsTablePush(Command cmd)
+    protected virtual void PrepareCmdBeforeCmdsTablePush(Command cmd)
     { }
 
     protected bool GetOpRequestData(out OpRequestData? opRequestData)

@@ -33,10 +33,10 @@ namespace Melvitia.CommService.Logic.OperationThreads.ULogger
 			return StartComm(true);
 		}
 
-		protected bool StartComm(bool SetOpToDone)
+		protected bool StartComm(bool setOpToDone)
 		{
 			byte sender;
-			if (ULoggerPingOpThread.PingWithLogin((OpRequestDataWithSecureCommCredentials)requestData, CreateStartCommCmd, CreateTightlyCoupledHandlerOnlyCmd, CreateCmdExpectedSameCmdCodeAndSubAddressInResponse, WaitUntilCmdDoneWithSetErrorToOperation, SetOpToDone, out var pingResponseData, out sender, requestData == null || !requestData.StartCommSNCheckSkipRequested, DeviceIdent.SerialNumber ?? (-1)))
+			if (ULoggerPingOpThread.PingWithLogin((OpRequestDataWithSecureCommCredentials)requestData, CreateStartCommCmd, CreateTightlyCoupledHandlerOnlyCmd, CreateCmdExpectedSameCmdCodeAndSubAddressInResponse, WaitUntilCmdDoneWithSetErrorToOperation, setOpToDone, out var pingResponseData, out sender, requestData == null || !requestData.StartCommSNCheckSkipRequested, DeviceIdent.SerialNumber ?? (-1)))
 			{
 				return true;
 			}
@@ -70,7 +70,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.ULogger
 			return typeof(ULoggerRequestData);
 		}
 
-		protected override void DoStWithCmdBeforeCmdsTablePush(Command cmd)
+		protected override void PrepareCmdBeforeCmdsTablePush(Command cmd)
 		{
 			if (cmd.TightlyCoupledHandler != null)
 			{

@@ -54,11 +54,11 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
                     throw new ArgumentOutOfRangeException("ADMode");
             }
             
-            var addressData = new byte[] { adMode };
+            var data = new byte[] { adMode };
 
             Command cmd = CreCmd(new CreCmdArgs(22, 
                                                 CreCmdArgs.Defs.DefAddress, 
-                                                addressData));
+                                                data));
             if (WaitUntilCmdDoneWithSetErrorToOperation(cmd))
             {
                 return;

@@ -68,7 +68,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
                     RequestData.readConfRequestData.SectionsMask = WebS2ConfMemHelper.GetOnlyNonVirtRamSections(sectionsMask);
                     RequestData.readConfRequestData.SecureCommCredentials = RequestData?.SecureCommCredentials;
                     
-                    if (WebSensor2ReadConfigurationOpThread.ReadConfigration(
+                    if (WebSensor2ReadConfigurationOpThread.ReadConfiguration(
                         LastStartCommRespData,
                         RequestData.readConfRequestData,
                         // parameter injection - internal

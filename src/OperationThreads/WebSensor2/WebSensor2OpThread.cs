@@ -20,10 +20,10 @@ public abstract class WebSensor2OpThread : OpThreadBase
     protected WebSensor2PingResponseData LastStartCommRespData { get; private set; }
     protected override bool StartComm()
         => StartComm(true);
-    protected bool StartComm(bool SetOpToDone)
+    protected bool StartComm(bool setOpToDone)
     {
         if (WebSensor2PingOpThread.PingWithLogin((OpRequestDataWithSecureCommCredentials)requestData,
-            CreateStartCommCmd, CreateTightlyCoupledHandlerOnlyCmd, CreCmd, WaitUntilCmdDoneWithSetErrorToOperation, SetOpToDone,
+            CreateStartCommCmd, CreateTightlyCoupledHandlerOnlyCmd, CreCmd, WaitUntilCmdDoneWithSetErrorToOperation, setOpToDone,
             out WebSensor2PingResponseData respData, out _, requestData?.StartCommSNCheckSkipRequested != true, DeviceIdent.SerialNumber ?? -1))
             return true;
 
@@ -39,7 +39,7 @@ public abstract class WebSensor2OpThread : OpThreadBase
     protected override Type GetOpRequestDataType()
         => typeof(WebSensor2RequestData);
 
-    protected override void DoStWithCmdBeforeCmdsTablePush(Command cmd)
+    protected override void PrepareCmdBeforeCmdsTablePush(Command cmd)
     {
         if (cmd.TightlyCoupledHandler != null)
             return;

@@ -23,7 +23,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
 
         protected override void Body() 
         {
-            if(ReadConfigration(LastStartCommRespData, RequestData,
+            if(ReadConfiguration(LastStartCommRespData, RequestData,
                 GetTerminated, WaitUntilCmdDoneWithSetErrorToOperation, CreCmd,
                 CreateStartCommCmd, CreateTightlyCoupledHandlerOnlyCmd, null, SetOpProgressRatio,
                 new ProgressBounds(), true, out WebSensor2ReadConfResponseData readConfData))
@@ -34,7 +34,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
 
         protected override string GetThreadName() => "WebSensor2ReadConfiguration";
 
-        public static bool ReadConfigration(WebSensor2PingResponseData startCommRespD,WebSensor2ReadConfRequestData reqD, GetTerminatedDelegate getTerminated,
+        public static bool ReadConfiguration(WebSensor2PingResponseData startCommRespD,WebSensor2ReadConfRequestData reqD, GetTerminatedDelegate getTerminated,
            WaitUntilCmdDoneWithSetErrorToOperationDelegate waitUntilCmdDoneWithSetErrorToOperation, WebSensor2OpThread.CreCmdDelegate creCmd,
             CreateStartCommCmdDelegate createStartCommCmd, CreateTightlyCoupledHandlerOnlyCmdDelegate createTightlyCoupledHandlerOnlyCmd,
             RefreshSetupActKeepingDelegate refreshSetupActKeeping, SetOpProgressRatioDelegate setOpProgressRatio, ProgressBounds progressBounds,

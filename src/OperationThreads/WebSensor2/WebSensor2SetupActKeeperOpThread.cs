@@ -18,7 +18,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
 	public abstract class WebSensor2SetupActKeeperOpThread : WebSensor2OpThread
 	{
         private const int SETUPACT_MODE_REFRESH_INTERVAL = 60000;
-        private int lastRecordReadActiveRefreshTicks;
+        private int lastSetupActRefreshTicks;
 
         public WebSensor2SetupActKeeperOpThread(
             uint operationId,
@@ -64,7 +64,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
                     throw new ArgumentException();
             }
             
-            lastRecordReadActiveRefreshTicks = Environment.TickCount;
+            lastSetupActRefreshTicks = Environment.TickCount;
             if (SetSetupAct(pConf, true))
             {
                 return true;
@@ -106,14 +106,14 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
                     throw new InvalidOperationException();
             }
 
-            int deltaTicks = Communication.GetElapsedTime(Environment.TickCount, lastRecordReadActiveRefreshTicks);
+            int deltaTicks = Communication.GetElapsedTime(Environment.TickCount, lastSetupActRefreshTicks);
             int remainingTicks = SETUPACT_MODE_REFRESH_INTERVAL - deltaTicks;
             if (remainingTicks >= 0)
             {
                 return false;
             }
 
-            lastRecordReadActiveRefreshTicks = Environment.TickCount;
+            lastSetupActRefreshTicks = Environment.TickCount;
             if (SetSetupAct(pConfRequested, false))
             {
                 return true;
