@@ -38,7 +38,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.UnknownDevice
 			DevType.SgxSensorType
 		};
 
-		private static readonly List<DevType> DEFAULT_SEARCH_ORDER_DEVTYPES = Initialize_DEFAULT_SEARCH_ORDER_DEVTYPES();
+		private static readonly List<DevType> DEFAULT_SEARCH_ORDER_DEVTYPES = GetDefaultSearchOrderDevTypes();
 
 		public AutodetectPing(uint operationId, CmdsTable cmdsTable, DeviceIdent device)
 			: base(operationId, cmdsTable, device)
@@ -73,7 +73,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.UnknownDevice
 			}
 		}
 
-		private static List<DevType> Initialize_DEFAULT_SEARCH_ORDER_DEVTYPES()
+		private static List<DevType> GetDefaultSearchOrderDevTypes()
 		{
 			return new List<DevType>
 			{
@@ -82,62 +82,62 @@ namespace Melvitia.CommService.Logic.OperationThreads.UnknownDevice
 				DevType.B4,
 				DevType.CommeterType,
 				DevType.MultiLogger
-			}.Where((DevType x) => SUPPORTED_DEVTYPES.Contains(x)).ToList();
+			}.Where(x => SUPPORTED_DEVTYPES.Contains(x)).ToList();
 		}
 
 		protected override void Body()
 		{
-			List<DevType> list;
-			if (RequestData != null && RequestData.OrderAndLimitList.Exists((DevType item) => SUPPORTED_DEVTYPES.Contains(item)))
+			List<DevType> searchOrder;
+			if (RequestData != null && RequestData.OrderAndLimitList.Exists(item => SUPPORTED_DEVTYPES.Contains(item)))
 			{
-				list = RequestData.OrderAndLimitList.Where((DevType x) => SUPPORTED_DEVTYPES.Contains(x)).ToList();
+				searchOrder = RequestData.OrderAndLimitList.Where(x => SUPPORTED_DEVTYPES.Contains(x)).ToList();
 			}
 			else
 			{
-				list = DEFAULT_SEARCH_ORDER_DEVTYPES;
+				searchOrder = DEFAULT_SEARCH_ORDER_DEVTYPES;
 			}
-			List<DevCommException> list2 = new List<DevCommException>();
+			List<DevCommException> partialPingExceptions = new List<DevCommException>();
 			DeviceIdent devIdent = null;
-			bool flag = false;
-			int num = 0;
-			while (num < list.Count && !flag)
+			bool detected = false;
+			int idx = 0;
+			while (idx < searchOrder.Count && !detected)
 			{
 				Exception exc = null;
-				switch (list[num])
+				switch (searchOrder[idx])
 				{
 				case DevType.MultiLogger:
-					flag = PingMultilogger(out devIdent, out exc);
+					detected = PingMultilogger(out devIdent, out exc);
 					break;
 				case DevType.RSLogger:
-					flag = PingRSLogger(out devIdent, out exc);
+					detected = PingRSLogger(out devIdent, out exc);
 					break;
 				case DevType.CommeterType:
-					flag = PingCommeter(out devIdent, out exc);
+					detected = PingCommeter(out devIdent, out exc);
 					break;
 				case DevType.SgxSensorType:
-					flag = PingSgxSensor(out devIdent, out exc);
+					detected = PingSgxSensor(out devIdent, out exc);
 					break;
 				case DevType.B4:
-					flag = PingLoraSensor(out devIdent, out exc);
+					detected = PingLoraSensor(out devIdent, out exc);
 					break;
 				default:
-					throw new InvalidOperationException(string.Format("AutodetectPing.Body: Not supported for device type {0}", list[num]));
+					throw new InvalidOperationException(string.Format("AutodetectPing.Body: Not supported for device type {0}", searchOrder[idx]));
 				}
-				if (!flag)
+				if (!detected)
 				{
-					list2.Add(DevCommException.Create(string.Format("Partial ping for {0}. See inner exception.", list[num]), exc));
+					partialPingExceptions.Add(DevCommException.Create(string.Format("Partial ping for {0}. See inner exception.", searchOrder[idx]), exc));
 				}
-				if (SetOpProgressRatio((float)(num + 1) / (float)list.Count))
+				if (SetOpProgressRatio((float)(idx + 1) / searchOrder.Count))
 				{
 					return;
 				}
-				num++;
+				idx++;
 			}
-			if (base.Terminated)
+			if (Terminated)
 			{
 				return;
 			}
-			if (flag)
+			if (detected)
 			{
 				AutodetectPingResponseData response = new AutodetectPingResponseData
 				{
@@ -147,9 +147,9 @@ namespace Melvitia.CommService.Logic.OperationThreads.UnknownDevice
 				return;
 			}
 			DevCommException ex = DevCommException.Create(DevCommErrorEnum.ERR_UNABLE_TO_DETECT_CONNECTED_DEVICE);
-			for (int i = 0; i < list2.Count; i++)
+			for (int i = 0; i < partialPingExceptions.Count; i++)
 			{
-				ex.AddRelatedException(list2[i]);
+				ex.AddRelatedException(partialPingExceptions[i]);
 			}
 			SetOpFailed(ex);
 		}
@@ -205,7 +205,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.UnknownDevice
 				exc = command.CommException;
 				return false;
 			}
-			devIdent.SerialNumber = new MultiloggerPingResponseData(((OndraProtocolResponse)(MultiloggerProtocolResponse)command.Response).Packet.Data).SerialNumber;
+			devIdent.SerialNumber = new MultiloggerPingResponseData(((MultiloggerProtocolResponse)command.Response).Packet.Data).SerialNumber;
 			exc = null;
 			return true;
 		}
@@ -258,7 +258,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.UnknownDevice
 				exc = command.CommException;
 				return false;
 			}
-			devIdent.SerialNumber = new SgxSensorPingResponseData(((OndraProtocolResponse)(SgxSensorProtocolResponse)command.Response).Packet.Data).SerialNumber;
+			devIdent.SerialNumber = new SgxSensorPingResponseData(((SgxSensorProtocolResponse)command.Response).Packet.Data).SerialNumber;
 			exc = null;
 			return true;
 		}
@@ -282,7 +282,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.UnknownDevice
 				exc = command.CommException;
 				return false;
 			}
-			devIdent.SerialNumber = new LoraSensorPingResponseData(((OndraProtocolResponse)(LoraSensorProtocolResponse)command.Response).Packet.Data).SerialNumber;
+			devIdent.SerialNumber = new LoraSensorPingResponseData(((LoraSensorProtocolResponse)command.Response).Packet.Data).SerialNumber;
 			exc = null;
 			return true;
 		}
