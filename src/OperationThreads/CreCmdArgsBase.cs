@@ -14,24 +14,7 @@ public class CreCmdArgsBase<TDefs> where TDefs : CreCmdArgsBase<TDefs>.IDefs, ne
     public byte[] Address { get; }
     public byte[] Data { get; }
 
-    public record ExpectedResponseArgs
-    {
-        public byte CommandCode { get; init; }
-        public byte[] Address { get; init; }
-        public int DataLength { get; init; }
-        public ExpectedResponseArgs(byte CommandCode, byte[] Address, int DataLength)
-        {
-            this.CommandCode = CommandCode;
-            this.Address = Address;
-            this.DataLength = DataLength;
-        }
-        public void Deconstruct(out byte CommandCode, out byte[] Address, out int DataLength)
-        {
-            CommandCode = this.CommandCode;
-            Address = this.Address;
-            DataLength = this.DataLength;
-        }
-    }
+    public record ExpectedResponseArgs(byte CommandCode, byte[] Address, int DataLength);
     public ExpectedResponseArgs? ExpectedResponse { get; }
 
     public CreCmdArgsBase(byte commandCode)

@@ -35,23 +35,19 @@ namespace Melvitia.CommService.Logic.OperationThreads.ULogger
 
 		protected bool StartComm(bool setOpToDone)
 		{
-			byte sender;
-			if (ULoggerPingOpThread.PingWithLogin((OpRequestDataWithSecureCommCredentials)requestData, CreateStartCommCmd, CreateTightlyCoupledHandlerOnlyCmd, CreateCmdExpectedSameCmdCodeAndSubAddressInResponse, WaitUntilCmdDoneWithSetErrorToOperation, setOpToDone, out var pingResponseData, out sender, requestData == null || !requestData.StartCommSNCheckSkipRequested, DeviceIdent.SerialNumber ?? (-1)))
+			if (ULoggerPingOpThread.PingWithLogin((OpRequestDataWithSecureCommCredentials)requestData, CreateStartCommCmd, CreateTightlyCoupledHandlerOnlyCmd, CreateCmdExpectedSameCmdCodeAndSubAddressInResponse, WaitUntilCmdDoneWithSetErrorToOperation, setOpToDone, out var pingResponseData, out _, requestData == null || !requestData.StartCommSNCheckSkipRequested, DeviceIdent.SerialNumber ?? -1))
 			{
 				return true;
 			}
 			LastStartCommResponseData = pingResponseData;
-			return base.Terminated;
+			return Terminated;
 		}
 
 		public static Command CreateStartCommCmd(uint operationId, DeviceIdent deviceIdent, byte sender)
 		{
 			Command command = CreateCmdForOkResponse(operationId, deviceIdent, sender, 1, OndraProtoConsts.ADDRESS_ZERO, Consts.DATA_EMPTY);
 			EnterExpectedResponseParsToCmd(command, 1, OndraProtoConsts.ADDRESS_ZERO, 57);
-			((ULoggerProtocolResponse)command.Response).AlternativeExpectedDataLengths = new int[1]
-			{
-				56
-			};
+			((ULoggerProtocolResponse)command.Response).AlternativeExpectedDataLengths = new int[1] { 56 };
 			return command;
 		}
 
@@ -78,13 +74,12 @@ namespace Melvitia.CommService.Logic.OperationThreads.ULogger
 			}
 			cmd.TightlyCoupledHandler = delegate(Command iCmd, Command.GeneralCommandDelegate iGeneralCommand)
 			{
-				if (!iCmd.SuccDone && iCmd.CommException is DevCommException && ((DevCommException)iCmd.CommException).Error == DevCommErrorEnum.ERR_DEVICE_ERROR_RESPONSE_RECEIVED && ((DevCommException)iCmd.CommException).DeviceErrorResponseCode == 188)
+				if (!iCmd.SuccDone && iCmd.CommException is DevCommException dex && dex.Error == DevCommErrorEnum.ERR_DEVICE_ERROR_RESPONSE_RECEIVED && dex.DeviceErrorResponseCode == 188)
 				{
-					if (!ULoggerPingOpThread.PingWithLoginInternal((OpRequestDataWithSecureCommCredentials)requestData, iGeneralCommand, CreateStartCommCmd, CreateCmdExpectedSameCmdCodeAndSubAddressInResponse, out var _, out var _, out var exc))
+					if (!ULoggerPingOpThread.PingWithLoginInternal((OpRequestDataWithSecureCommCredentials)requestData, iGeneralCommand, CreateStartCommCmd, CreateCmdExpectedSameCmdCodeAndSubAddressInResponse, out _, out _, out var exc))
 					{
-						if (exc is DevCommException)
+						if (exc is DevCommException ex)
 						{
-							DevCommException ex = (DevCommException)exc;
 							if (ex.Error == DevCommErrorEnum.ERR_REQUIRED_DEVICE_LOGIN_NOT_SUPPLIED)
 							{
 								iCmd.SetError(DevCommException.Create(iCmd.CommException, DevCommErrorEnum.ERR_REQUIRED_DEVICE_LOGIN_NOT_SUPPLIED));
@@ -95,7 +90,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.ULogger
 							}
 							else
 							{
-								((DevCommException)iCmd.CommException).AddRelatedException(ex);
+								dex.AddRelatedException(ex);
 							}
 						}
 					}
@@ -163,9 +158,9 @@ namespace Melvitia.CommService.Logic.OperationThreads.ULogger
 		public static void EnterExpectedResponseParsToCmd(Command cmd, byte expectedResponseCommandCode, byte[] expectedResponseSubAddress, int expectedResponseDataLength)
 		{
 			ULoggerProtocolResponse uLoggerProtocolResponse = (ULoggerProtocolResponse)cmd.Response;
-			((OndraProtocolWithPNResponse)uLoggerProtocolResponse).ExpectedCmdCode = expectedResponseCommandCode;
-			((OndraProtocolWithPNResponse)uLoggerProtocolResponse).ExpectedSubAddress = expectedResponseSubAddress;
-			((OndraProtocolWithPNResponse)uLoggerProtocolResponse).ExpectedDataLength = expectedResponseDataLength;
+			uLoggerProtocolResponse.ExpectedCmdCode = expectedResponseCommandCode;
+			uLoggerProtocolResponse.ExpectedSubAddress = expectedResponseSubAddress;
+			uLoggerProtocolResponse.ExpectedDataLength = expectedResponseDataLength;
 		}
 	}
 }

@@ -95,7 +95,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
                     foreach (var item in virtRamReading)
                     {
                         Command cmd = CreCmd(new CreCmdArgs(
-                            19,
+                            Commands.COMM_GET_PARAMS,
                             item.VirtRamAddr.IntToBytes(true),
                             new byte[] { item.pages },
                             item.VirtRamAddr.IntToBytes(true),

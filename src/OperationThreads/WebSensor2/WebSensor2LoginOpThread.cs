@@ -45,21 +45,10 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
 
         protected override void Body()
         {
-            WebSensor2LoginRequestData reqDt = RequestData;
-            
-            CreateStartCommCmdDelegate createStartCommCmd = CreateStartCommCmd;
-            CreateTightlyCoupledHandlerOnlyCmdDelegate createTightlyCoupledHandlerOnlyCmd =
-                CreateTightlyCoupledHandlerOnlyCmd;
-            CreCmdDelegate creCmd = CreCmd;
-            WaitUntilCmdDoneWithSetErrorToOperationDelegate waitUntilCmdDone = WaitUntilCmdDoneWithSetErrorToOperation;
-            bool setOpToDone = true; 
-
-            bool serialNumberEqualityCheckRequested = requestData?.StartCommSNCheckSkipRequested != true;
-            int? serialNumberForEqualityCheck = DeviceIdent.SerialNumber;
-            if (WebSensor2PingOpThread.PingWithLogin(reqDt, 
-                createStartCommCmd, createTightlyCoupledHandlerOnlyCmd, creCmd, waitUntilCmdDone, setOpToDone, 
+            if (WebSensor2PingOpThread.PingWithLogin(RequestData, 
+                CreateStartCommCmd, CreateTightlyCoupledHandlerOnlyCmd, CreCmd, WaitUntilCmdDoneWithSetErrorToOperation, true, 
                 out var pingData, out var loginResult, 
-                serialNumberEqualityCheckRequested, serialNumberForEqualityCheck.GetValueOrDefault(-1))) 
+                requestData?.StartCommSNCheckSkipRequested != true, DeviceIdent.SerialNumber ?? -1)) 
                 return;
             
             if (!pingData.SecureCommRequested) 

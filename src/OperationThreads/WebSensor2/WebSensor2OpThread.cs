@@ -33,7 +33,7 @@ public abstract class WebSensor2OpThread : OpThreadBase
     }
 
     protected Command CreateStartCommCmd()
-        => CreCmd(new(commandCode: (byte)WSensorCommandEnum.StartComm, address: OndraProtoConsts.ADDRESS_ZERO, data: CreCmdArgsBase<CreCmdArgs.DefsType>.Defs.DefData, OndraProtoConsts.ADDRESS_ZERO, 87));
+        => CreCmd(new(commandCode: (byte)WSensorCommandEnum.StartComm, address: OndraProtoConsts.ADDRESS_ZERO, data: CreCmdArgs.Defs.DefData, OndraProtoConsts.ADDRESS_ZERO, 87));
     protected Command CreateTightlyCoupledHandlerOnlyCmd()
         => new(OperationId, DeviceIdent, null, null, true);
     protected override Type GetOpRequestDataType()

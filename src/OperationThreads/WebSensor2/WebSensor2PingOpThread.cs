@@ -219,7 +219,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
                 if (passwordTxt != null) // requestData.SecureCommCredentials.PasswordType == SecureCommCredentials.PasswordTypeEnum.PlainText || Sha1Pass is empty
                 {
                     // (password + stat) -> SHA1
-                    byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(passwordTxt);                        
+                    byte[] passwordBytes = Encoding.UTF8.GetBytes(passwordTxt);                        
                         
                     var passAndStat = new byte[passwordBytes.Length + stat.Length];
                     Array.Copy(passwordBytes, 0, passAndStat, 0, passwordBytes.Length);

@@ -59,7 +59,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
                     Command cmd = CreCmd(new CreCmdArgs(Commands.COMM_SET_PARAMS,
                                                 info.VirtRamAddr.IntToBytes(true),
                                                 sectionData));
-                    if (this.WaitUntilCmdDoneWithSetErrorToOperation(cmd, false))
+                    if (WaitUntilCmdDoneWithSetErrorToOperation(cmd, false))
                         return;
 
                     if (SetOpProgressRatio(confUpload.TransformRatioToBounds((nInfo + 1) / (double)vRAMsectionInfo.Count)))
