@@ -33,7 +33,7 @@ public abstract class OndraDevice : Device
         return [.. head, .. data];
     }
 
-    protected static byte[] Be(int v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+    protected static byte[] ToBigEndian(int value) => new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
 
     protected static byte Pattern(int i, int salt) => (byte)((uint)(i * 131 + (i >> 6) + salt * 7) % 255 + 1);
 
@@ -44,14 +44,14 @@ public abstract class OndraDevice : Device
         session.NB = new byte[16];
         RandomNumberGenerator.Fill(session.NB);
         var a = Ping(length, SerialNumber);
-        Be(fw).CopyTo(a, 4);
+        ToBigEndian(fw).CopyTo(a, 4);
         return a;
     }
 
     protected static byte[] Ping(int length, int sn)
     {
         var a = new byte[length];
-        Be(sn).CopyTo(a, 0);
+        ToBigEndian(sn).CopyTo(a, 0);
         return a;
     }
 }
@@ -91,7 +91,7 @@ public class WebSensor2Device : OndraDevice
     {
         var info = new byte[127];
         info[0] = (byte)ch;
-        Be(SerialNumber).CopyTo(info, 1);
+        ToBigEndian(SerialNumber).CopyTo(info, 1);
         for (int i = 5; i < info.Length; i++) info[i] = Pattern(i, SerialNumber + ch * 1000);
         return info;
     }
@@ -121,26 +121,26 @@ public class WebSensor2Device : OndraDevice
         return a;
     }
 
-    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session s)
+    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session session)
     {
-        if (SecureCommRequested && !s.LoggedIn && cmd != 1 && cmd != 2) throw new Fail(0xBC);
+        if (SecureCommRequested && !session.LoggedIn && cmd != 1 && cmd != 2) throw new Fail(0xBC);
         int addr = sub[1] << 16 | sub[2] << 8 | sub[3];
         switch (cmd)
         {
             case 1:
-                var a = StartSession(s, 87, FW);
+                var a = StartSession(session, 87, FW);
                 a[8] = NConf;
                 a[9] = SetupAct;
                 a[10] = (byte)(SecureCommRequested ? 1 : 0);
-                s.NB.CopyTo(a, 11);
+                session.NB.CopyTo(a, 11);
                 return a;
             case 2:
                 if (data.Length != 52) throw new Fail(0xB1);
                 var user = Encoding.UTF8.GetString(data, 0, 32).TrimEnd('\0');
                 var pwdHash = SHA1.HashData([.. Encoding.UTF8.GetBytes(Password), .. new byte[8]]);
-                var expected = SHA1.HashData([.. s.NB, .. pwdHash]);
+                var expected = SHA1.HashData([.. session.NB, .. pwdHash]);
                 if (user != User || !data.AsSpan(32, 20).SequenceEqual(expected)) throw new Fail(0xBC);
-                s.LoggedIn = true;
+                session.LoggedIn = true;
                 return new byte[] { 1, 3 };
             case 19:
                 if (sub[0] == 3) return Rtc(16);
@@ -169,7 +169,7 @@ public class WebSensor2Device : OndraDevice
                 return null;
             case 23:
                 var st = Rtc(134);
-                Be(SerialNumber).CopyTo(st, 8);
+                ToBigEndian(SerialNumber).CopyTo(st, 8);
                 st[12] = SetupAct;
                 st[13] = NConf;
                 st[14] = (byte)LastAdMode;
@@ -229,20 +229,20 @@ public class ULoggerDevice : OndraDevice
     public int[,] Min { get; } = new int[2, 4];
     public int[,] Max { get; } = new int[2, 4];
 
-    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session s)
+    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session session)
     {
-        if (LoginRequired && !s.LoggedIn && cmd != 1 && cmd != 3) throw new Fail(0xBC);
+        if (LoginRequired && !session.LoggedIn && cmd != 1 && cmd != 3) throw new Fail(0xBC);
         switch (cmd)
         {
             case 1:
-                var a = StartSession(s, 57, FW);
+                var a = StartSession(session, 57, FW);
                 a[8] = (byte)(LoginRequired ? 1 : 0);
-                s.NB.CopyTo(a, 9);
+                session.NB.CopyTo(a, 9);
                 return a;
             case 3:
                 if (data.Length != 20) throw new Fail(0xB1);
-                if (!data.AsSpan().SequenceEqual(SHA1.HashData([.. s.NB, .. Encoding.UTF8.GetBytes(Password)]))) throw new Fail(0xBC);
-                s.LoggedIn = true;
+                if (!data.AsSpan().SequenceEqual(SHA1.HashData([.. session.NB, .. Encoding.UTF8.GetBytes(Password)]))) throw new Fail(0xBC);
+                session.LoggedIn = true;
                 return null;
             case 29:
                 if (sub[3] > 2 || data.Length < 1) throw new Fail(0xB1);
@@ -265,7 +265,7 @@ public class MultiloggerDevice : OndraDevice
     public MultiloggerDevice(int sn) { SerialNumber = sn; }
     public override byte Tag => 5;
     protected override int Head => 8;
-    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session s)
+    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session session)
         => cmd == 1 ? Ping(56, SerialNumber) : throw new Fail(0xB0);
 }
 
@@ -273,7 +273,7 @@ public class SgxSensorDevice : OndraDevice
 {
     public SgxSensorDevice(int sn) { SerialNumber = sn; }
     public override byte Tag => 7;
-    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session s)
+    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session session)
         => cmd == 1 ? Ping(32, SerialNumber) : throw new Fail(0xB0);
 }
 
@@ -281,6 +281,6 @@ public class LoraSensorDevice : OndraDevice
 {
     public LoraSensorDevice(int sn) { SerialNumber = sn; }
     public override byte Tag => 8;
-    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session s)
+    protected override byte[] Handle(byte cmd, byte[] sub, byte[] data, Session session)
         => cmd == 1 ? Ping(32, SerialNumber) : throw new Fail(0xB0);
 }

@@ -18,23 +18,23 @@ public class XPortDevice : Device
     public int ResetCount { get; set; }
     public byte[] Area(int area) => areas[area];
 
-    public override byte[] Answer(byte[] p, Session session)
+    public override byte[] Answer(byte[] payload, Session session)
     {
-        if (p.Length < 5) return null;
-        byte job = p[1], area = p[2];
+        if (payload.Length < 5) return null;
+        byte job = payload[1], area = payload[2];
         bool areaOk = area >= 1 && area <= 4;
         byte[] data = Array.Empty<byte>();
         byte status = 0;
         if (job == 0 && areaOk)
             data = (byte[])areas[area].Clone();
-        else if (job == 1 && areaOk && p.Length - 5 <= 128)
+        else if (job == 1 && areaOk && payload.Length - 5 <= 128)
         {
             Array.Clear(areas[area]);
-            Array.Copy(p, 5, areas[area], 0, p.Length - 5);
-            if (p[4] != 0) Reset("after write");
+            Array.Copy(payload, 5, areas[area], 0, payload.Length - 5);
+            if (payload[4] != 0) Reset("after write");
         }
         else if (job == 2)
-            Reset($"version {p[3]}");
+            Reset($"version {payload[3]}");
         else
             status = 1;
         return [Tag, job, status, .. data];
@@ -61,10 +61,10 @@ public class RSLoggerDevice : Device
         return a;
     }
 
-    public override byte[] Answer(byte[] p, Session session)
+    public override byte[] Answer(byte[] payload, Session session)
     {
-        if (p.Length < 5) return null;
-        return p[1] switch
+        if (payload.Length < 5) return null;
+        return payload[1] switch
         {
             7 => [Tag, 7, 1],
             3 => [Tag, 3, .. BcdSn(SerialNumber), (byte)(FW >> 24), (byte)(FW >> 16), (byte)(FW >> 8), (byte)FW],
@@ -80,9 +80,9 @@ public class CommeterDevice : Device
     public int SerialNumber { get; set; }
     public int FW { get; set; } = 0x010203;
 
-    public override byte[] Answer(byte[] p, Session session)
+    public override byte[] Answer(byte[] payload, Session session)
     {
-        if (p.Length != 4 || p[1] != 5 || p[2] != 31 || p[3] != 240) return null;
+        if (payload.Length != 4 || payload[1] != 5 || payload[2] != 31 || payload[3] != 240) return null;
         return [Tag, .. RSLoggerDevice.BcdSn(SerialNumber), 31, (byte)(FW >> 16), (byte)(FW >> 8), (byte)FW];
     }
 }

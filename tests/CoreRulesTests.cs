@@ -9,7 +9,6 @@ using Melvitia.CommService.Logic.OperationThreads.Common;
 using Melvitia.CommService.Logic.OperationThreads.WebSensor2;
 using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols.WebSensor2Protocol;
 using Melvitia.CommunicationLibrary.DeviceIdentification;
-using Melvitia.CommunicationLibrary.Protocols;
 using Melvitia.CommunicationLibraryCommon.DeviceIdentification;
 using Melvitia.DeviceStandIn;
 using Melvitia.Exceptions.DevComm;
@@ -158,8 +157,8 @@ public class CoreRulesTests
     public void ConfMemoryMap_EepromReadsCoverTheStoredImageAndWritesGoToVirtualRam()
     {
         var reads = WebS2ConfMemHelper.GetListOfReadsFromEeprom(WebS2ConfSection.All);
-        Assert.Equal(6656, reads.Sum(r => r.size));
-        Assert.All(reads, r => Assert.True(r.size <= 256 && r.pages * 64 == r.size && r.EepromAddr == (0x01 << 24 | r.SwAddr)));
+        Assert.Equal(WebSensor2Device.EepromSize, reads.Sum(r => r.size));
+        Assert.All(reads, r => Assert.True(r.size <= WebS2ConfMemHelper.MaxChunkSize && r.pages * WebS2ConfMemHelper.PageSize == r.size && r.EepromAddr == (0x01 << 24 | r.SwAddr)));
         var writes = WebS2ConfMemHelper.GetListOfWrites(WebS2ConfSection.CC);
         Assert.Equal(768, writes.Sum(w => w.size));
         Assert.Equal(0x02 << 24 | 6656, writes[0].VirtRamAddr);

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
-using Melvitia.CommService.Logic;
 using Melvitia.DeviceStandIn;
 using Xunit;
 using Program = Melvitia.CommService.Logic.Program;

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Melvitia.DeviceStandIn;
 using Xunit;
 using static Melvitia.CommService.Tests.Service;
@@ -104,7 +105,7 @@ public class WebSensor2Tests
             $"\"readConfRequestData\":{{\"SectionsMask\":\"General, CC\"}},{CREDENTIALS}}}").Split(' ', 3);
         Assert.Equal("OK", keep[1]);
         Assert.Equal(1, device.SetupAct);
-        byte[] conf = System.Text.Json.JsonDocument.Parse(keep[2]).RootElement
+        byte[] conf = JsonDocument.Parse(keep[2]).RootElement
             .GetProperty("readConfResponseData").GetProperty("ConfData").GetBytesFromBase64();
         Assert.Equal(device.Vram[6656..7424], conf[6656..7424]);
 

@@ -28,7 +28,7 @@ namespace Melvitia.CommunicationLibraryCommon.DeviceIdentification
         public override PhysicalLayerEnum PhysicalLayer => PhysicalLayerEnum.SerialPort;
     }
 
-    // A USB (FTDI) connection: the device this machine lacks; the engine refuses to open it.
+    // A USB (FTDI D2XX) connection; CommEngine opens only TCP connections, so it refuses this one.
     public class ConnectionIdentFtdid2xx : ConnectionIdent
     {
         public uint Baudrate { get; set; }

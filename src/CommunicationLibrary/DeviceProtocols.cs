@@ -1,4 +1,3 @@
-using Melvitia.CommunicationLibrary.Protocols;
 using Melvitia.CommunicationLibrary.Protocols.OndraProtocols;
 using Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols;
 using Melvitia.CommunicationLibraryCommon.Protocols.XPortFlashProtocol;
@@ -23,17 +22,17 @@ namespace Melvitia.CommunicationLibraryCommon.Protocols.OndraProtocols.WebSensor
         public static readonly byte[] ADDRESS_RTC = { 3, 0, 0, 0 };
     }
 
-    public class WebSensor2ProtocolRequest(byte module, byte commandCode, byte[] address, byte[] data)
-        : OndraProtocolRequest(module, commandCode, address, data)
+    public class WebSensor2ProtocolRequest(byte module, byte commandCode, byte[] subAddress, byte[] data)
+        : OndraProtocolRequest(module, commandCode, subAddress, data)
     {
         public override byte Tag => 1;
     }
 
     public class WebSensor2ProtocolResponse : OndraProtocolWithPNResponse
     {
-        public WebSensor2ProtocolResponse(byte[] address)
+        public WebSensor2ProtocolResponse(byte[] subAddress)
         {
-            ExpectedSubAddress = address;
+            ExpectedSubAddress = subAddress;
         }
     }
 }

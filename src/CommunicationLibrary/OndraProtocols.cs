@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Melvitia.CommunicationLibrary.Protocols;
 using Melvitia.CommunicationLibrary.Protocols.OndraProtocols;
 using Melvitia.Exceptions.DevComm;
 
@@ -13,7 +12,7 @@ namespace Melvitia.CommunicationLibrary.Protocols.OndraProtocols
         public byte[] SubAddress { get; init; }
     }
 
-    // Ondra family request: tag, [prefix], address, command code, sub address (4 bytes), data.
+    // Ondra family request: tag, [group], address, command code, sub address (4 bytes), data.
     public abstract class OndraProtocolRequest : ProtocolRequest
     {
         public OndraPacket Packet { get; }
@@ -35,14 +34,14 @@ namespace Melvitia.CommunicationLibrary.Protocols.OndraProtocols
         protected override void DecodeBody(ProtocolRequest request, byte[] body)
         {
             var req = (OndraProtocolRequest)request;
-            int p = req.Prefix.Length - 1;
-            Expect(body.Length >= p + 6 && body.AsSpan(0, p).SequenceEqual(req.Prefix.AsSpan(1)), "header");
+            int groupLength = req.Prefix.Length - 1;
+            Expect(body.Length >= groupLength + 6 && body.AsSpan(0, groupLength).SequenceEqual(req.Prefix.AsSpan(1)), "header");
             Packet = new OndraPacket
             {
-                Address = body[p],
-                CommandCode = body[p + 1],
-                SubAddress = body[(p + 2)..(p + 6)],
-                Data = body[(p + 6)..],
+                Address = body[groupLength],
+                CommandCode = body[groupLength + 1],
+                SubAddress = body[(groupLength + 2)..(groupLength + 6)],
+                Data = body[(groupLength + 6)..],
             };
             Expect(Packet.Address == req.Packet.Address, "address");
             Check(req);

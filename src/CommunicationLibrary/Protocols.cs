@@ -84,7 +84,7 @@ namespace Melvitia.CommunicationLibrary.Protocols
         }
     }
 
-    // Protocols whose answer is the command code followed by the data.
+    // Requests that are the tag followed by a few plain bytes, the first being the command code.
     public abstract class SimpleProtocolRequest : ProtocolRequest
     {
         private readonly byte[] body;
