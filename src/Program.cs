@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Melvitia.CommService.Common;
 using Melvitia.CommService.Logic.Engines;
 using Melvitia.CommService.Logic.OperationThreads;
@@ -81,7 +82,7 @@ public static class Program
             opThreads.Add(opThread);
             Operations.Operation op = Operations.Instance.Get(operationId);
             while (!op.Done && opThread.IsAlive)
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             output.WriteLine(op.Exception == null
                 ? $"{operationId} OK {JsonSerializer.Serialize<object>(op.ResponseData, JSON)}"
                 : $"{operationId} FAILED {Describe(op.Exception)}");

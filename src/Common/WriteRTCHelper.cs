@@ -9,7 +9,7 @@ public static class WriteRTCHelper
         data[0] = ToBcd(dt.Second);
         data[1] = ToBcd(dt.Minute);
         data[2] = ToBcd(dt.Hour);
-        data[3] = ToBcd((int)dt.DayOfWeek == 0 ? 7 : (int)dt.DayOfWeek);
+        data[3] = ToBcd(dt.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)dt.DayOfWeek);
         data[4] = ToBcd(dt.Day);
         data[5] = ToBcd(dt.Month);
         data[6] = ToBcd(dt.Year % 100);

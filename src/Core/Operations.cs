@@ -45,13 +45,13 @@ public class Operations
             return ops.GetValueOrDefault(operationId);
     }
 
-    private bool Update(uint operationId, Action<Operation> update)
+    private bool WithOp(uint operationId, Action<Operation> action)
     {
         lock (ops)
         {
             if (!ops.TryGetValue(operationId, out var op))
                 return false;
-            update(op);
+            action(op);
             return true;
         }
     }
@@ -59,7 +59,7 @@ public class Operations
     public bool GetOpRequestData(uint operationId, out OpRequestData? requestData)
     {
         OpRequestData found = null;
-        bool exists = Update(operationId, op => found = op.RequestData);
+        bool exists = WithOp(operationId, op => found = op.RequestData);
         requestData = found;
         return exists;
     }
@@ -67,22 +67,22 @@ public class Operations
     public bool IsOpUndertakenBySuccessorOp(uint operationId, out bool isUndertaken)
     {
         bool undertaken = false;
-        bool exists = Update(operationId, op => undertaken = op.UndertakenBySuccessor);
+        bool exists = WithOp(operationId, op => undertaken = op.UndertakenBySuccessor);
         isUndertaken = undertaken;
         return exists;
     }
 
     public bool CancelAllOpClients(uint operationId)
-        => Update(operationId, op => op.ClientsCancelled = true);
+        => WithOp(operationId, op => op.ClientsCancelled = true);
 
     public bool SetOpProgressRatio(uint operationId, double ratio)
-        => Update(operationId, op => op.ProgressRatio = ratio);
+        => WithOp(operationId, op => op.ProgressRatio = ratio);
 
     public bool SetOpProgressPercent(uint operationId, double percent)
         => SetOpProgressRatio(operationId, percent / 100);
 
     public bool SetOpFailed(uint operationId, Exception exception, bool setToDone)
-        => Update(operationId, op =>
+        => WithOp(operationId, op =>
         {
             op.Exception ??= exception;
             op.Done |= setToDone;
@@ -91,7 +91,7 @@ public class Operations
     public bool SetFailedOpToDone(uint operationId, out bool opFailed)
     {
         bool failed = false;
-        bool exists = Update(operationId, op =>
+        bool exists = WithOp(operationId, op =>
         {
             failed = op.Exception != null;
             op.Done |= failed;
@@ -101,7 +101,7 @@ public class Operations
     }
 
     public bool SetOpSuccDone(uint operationId, OpResponseData responseData)
-        => Update(operationId, op =>
+        => WithOp(operationId, op =>
         {
             op.ResponseData = responseData;
             op.Done = true;
@@ -110,7 +110,7 @@ public class Operations
     public bool GetOpConnIdentPhysicalLayer(uint operationId, out PhysicalLayerEnum physicalLayer)
     {
         PhysicalLayerEnum layer = default;
-        bool exists = Update(operationId, op => layer = op.DeviceIdent.ConnIdent.PhysicalLayer);
+        bool exists = WithOp(operationId, op => layer = op.DeviceIdent.ConnIdent.PhysicalLayer);
         physicalLayer = layer;
         return exists;
     }
