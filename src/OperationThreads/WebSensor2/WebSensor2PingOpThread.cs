@@ -159,7 +159,6 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
                 catch (Exception e)
                 {
                     cmd.SetError(e);
-                    return;
                 }
             };
             

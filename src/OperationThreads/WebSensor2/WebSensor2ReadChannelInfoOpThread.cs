@@ -51,7 +51,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
         }
 
         public static bool ReadChannelInfo(WebSensor2ReadChannelInfoRequestData reqD, 
-            WebSensor2OpThread.CreCmdDelegate creCmd, 
+            CreCmdDelegate creCmd, 
             WaitUntilCmdDoneWithSetErrorToOperationDelegate waitUntilCmdDone,             
             bool setOpToDone, 
             out WebSensor2ReadChannelInfoResponseData respD)

@@ -35,7 +35,7 @@ namespace Melvitia.CommService.Logic.OperationThreads.WebSensor2
         protected override string GetThreadName() => "WebSensor2ReadConfiguration";
 
         public static bool ReadConfiguration(WebSensor2PingResponseData startCommRespD,WebSensor2ReadConfRequestData reqD, GetTerminatedDelegate getTerminated,
-           WaitUntilCmdDoneWithSetErrorToOperationDelegate waitUntilCmdDoneWithSetErrorToOperation, WebSensor2OpThread.CreCmdDelegate creCmd,
+           WaitUntilCmdDoneWithSetErrorToOperationDelegate waitUntilCmdDoneWithSetErrorToOperation, CreCmdDelegate creCmd,
             CreateStartCommCmdDelegate createStartCommCmd, CreateTightlyCoupledHandlerOnlyCmdDelegate createTightlyCoupledHandlerOnlyCmd,
             RefreshSetupActKeepingDelegate refreshSetupActKeeping, SetOpProgressRatioDelegate setOpProgressRatio, ProgressBounds progressBounds,
             bool setOpToDone,
